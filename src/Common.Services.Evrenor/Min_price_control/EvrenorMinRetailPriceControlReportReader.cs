@@ -263,8 +263,8 @@ class EvrenorMinRetailPriceControlReportReader : IEvrenorMinRetailPriceControlRe
                     WriteToLog(2, $"Warning: строка: {j}: Не удалось разобрать время. Установлено фиктивное время: {dateTime}");
                 }
 
-                EvrenorMinRetailPriceControlRecord scrapUrl = new(shortFileName, marketPlace, sellerOfferId,
-                 name, seller, affiliate, url, sellerProductName, evrenorRetailPrice, retailPrice, retailPromoPrice, deviationPrice, dateTime,
+                EvrenorMinRetailPriceControlRecord scrapUrl = new(shortFileName, marketPlace, name,
+                 sellerOfferId, seller, affiliate, url, sellerProductName, evrenorRetailPrice, retailPrice, retailPromoPrice, deviationPrice, dateTime,
                     isNoTime);
                 storeResultList.Add(scrapUrl);
             }

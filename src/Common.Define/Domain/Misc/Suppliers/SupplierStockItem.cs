@@ -1,0 +1,3 @@
+namespace Common.Define.Domain.Misc.Suppliers;
+
+public record SupplierStockItem(string OfferId, int AvailableAmount);

@@ -1,0 +1,6 @@
+namespace Common.Define.Services.Logging;
+
+public interface ILogService
+{
+    ILogger ForContext(Type context);
+}

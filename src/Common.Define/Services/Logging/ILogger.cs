@@ -1,0 +1,10 @@
+namespace Common.Define.Services.Logging;
+
+public interface ILogger
+{
+    void Debug(string message);
+    void Info(string message);
+    void Warning(string message);
+    void Error(string message, Exception exception);
+    void Error(Exception exception);
+}
