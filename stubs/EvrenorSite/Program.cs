@@ -90,7 +90,7 @@ static IResult Page(string body)
 
 static X509Certificate2 CreateCertificate()
 {
-    using ECDsa key = ECDsa.Create();
+    using ECDsa key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
     CertificateRequest request = new("CN=evrenorgroup.ru", key, HashAlgorithmName.SHA256);
     using X509Certificate2 certificate = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));
     return X509CertificateLoader.LoadPkcs12(certificate.Export(X509ContentType.Pfx), null);
