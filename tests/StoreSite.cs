@@ -8,6 +8,7 @@ internal sealed class StoreSite : IDisposable
 {
     private readonly Process _process;
     private readonly List<string> _output = new();
+    private bool _disposed;
 
     public StoreSite(string folder, string stock, string order)
     {
@@ -63,6 +64,9 @@ internal sealed class StoreSite : IDisposable
 
     public void Dispose()
     {
+        if (_disposed)
+            return;
+        _disposed = true;
         _process.Kill(true);
         _process.WaitForExit();
         _process.Dispose();

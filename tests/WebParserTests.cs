@@ -1,7 +1,9 @@
 using System.Diagnostics;
 using Common.Define.Services.Evrenor.WebParsers;
 using Common.Services.Evrenor.Example;
+using Lib.ChromeBrowser;
 using Microsoft.Extensions.DependencyInjection;
+using OpenQA.Selenium;
 
 namespace Common.Services.Evrenor.Tests;
 
@@ -56,6 +58,11 @@ public class WebParserTests
             Assert.Empty(StartedDrivers());
             InvalidOperationException noProfile = Assert.Throws<InvalidOperationException>(() => factory.OpenCart("sochi"));
             Assert.Contains("Директория профиля браузера не найдена", noProfile.Message);
+
+            site.Dispose(); // the site is down: the browser ends with the error and leaves the profile free
+            Assert.ThrowsAny<WebDriverException>(() => factory.OpenCart("armavir"));
+            Assert.Empty(StartedDrivers());
+            Assert.False(ChromeManipulator.IsUserDataDirLocked(Path.Combine(folder.Path, "Cache", "EvrenorWebParser", "armavir")));
         }
         finally
         {

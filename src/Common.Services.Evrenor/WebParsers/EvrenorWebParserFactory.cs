@@ -59,24 +59,32 @@ internal class EvrenorWebParserFactory : IEvrenorWebParserFactory, IDisposable
 
         var manipulator = new ChromeManipulator(new ChromeManipulatorLogger(_logger),
             ChromeManipulator.CreateChromeOptions(false, false, false), userDataDir: userDataDir);
-        manipulator.Driver
-            .GoToUrl($"https://{affiliate}.evrenorgroup.ru/cart");
+        try
+        {
+            manipulator.Driver
+                .GoToUrl($"https://{affiliate}.evrenorgroup.ru/cart");
 
 
-        IWebElement? el = null;
-        for (int i = 0; i < 10; i++)
-        {
-            el = manipulator.Driver.FindElements(By.XPath("//button[contains(@class,'button') and contains(text(),'Загрузить заказ из файла')]"))
-                .FirstOrDefault();
-            if (el != null)
-                break;
-            Thread.Sleep(1000);
+            IWebElement? el = null;
+            for (int i = 0; i < 10; i++)
+            {
+                el = manipulator.Driver.FindElements(By.XPath("//button[contains(@class,'button') and contains(text(),'Загрузить заказ из файла')]"))
+                    .FirstOrDefault();
+                if (el != null)
+                    break;
+                Thread.Sleep(1000);
+            }
+            if (el == null)
+            {
+                throw new InvalidOperationException("Не найдена кнопка 'Загрузить заказ из файла'");
+            }
+            el.ClickSafe(5000);
         }
-        if (el == null)
+        catch
         {
-            throw new InvalidOperationException("Не найдена кнопка 'Загрузить заказ из файла'");
+            manipulator.Dispose();
+            throw;
         }
-        el.ClickSafe(5000);
         return new EvrenorWebCart(manipulator);
     }
 
