@@ -56,8 +56,8 @@ class EvrenorMinRetailPriceControlReportReader : IEvrenorMinRetailPriceControlRe
 
             WriteToLog(1, $"Info: начата обработка страницы {sheet.Name}");
 
-            IExcelRow row = sheet.GetRow(4);
-            if (row.GetCellValue<string>("A") != "Маркетплейс")
+            IExcelRow headerRow = sheet.GetRow(4);
+            if (headerRow.GetCellValue<string>("A") != "Маркетплейс")
             {
                 WriteToLog(1, $"Error: не удалось найти все необходимые столбцы");
                 continue;
@@ -73,7 +73,7 @@ class EvrenorMinRetailPriceControlReportReader : IEvrenorMinRetailPriceControlRe
 
             for (int c = 1; c < 25; c++)
             {
-                string columnValue = row.GetCellValue<string>(c);
+                string columnValue = headerRow.GetCellValue<string>(c);
                 if (IsSameText(columnValue, "_НаОбщ"))
                 {
                     dateColumn = c;
@@ -157,46 +157,46 @@ class EvrenorMinRetailPriceControlReportReader : IEvrenorMinRetailPriceControlRe
                 continue;
             }
 
-            HashSet<string> unknownStores = new(StringComparer.OrdinalIgnoreCase);
-            List<EvrenorMinRetailPriceControlRecord> storeResultList = new();
+            HashSet<string> unknownAffiliates = new(StringComparer.OrdinalIgnoreCase);
+            List<EvrenorMinRetailPriceControlRecord> sheetRecords = new();
 
             for (int j = 5; j <= sheet.RowCount; j++)
             {
-                IExcelRow row1 = sheet.GetRow(j);
-                string marketPlace = row1.GetCellValue<string>("A");
+                IExcelRow dataRow = sheet.GetRow(j);
+                string marketPlace = dataRow.GetCellValue<string>("A");
 
                 if (marketPlace is "с сайта" or "Onliner.by" or "kaspi")
                 {
                     continue;
                 }
 
-                string? sellerOfferId = row1.GetCellValue<string>("B")?.Trim();
-                string? name = row1.GetCellValue<string>("C")?.Trim();
-                string? seller = row1.GetCellValue<string>("D")?.Trim();
+                string? sellerOfferId = dataRow.GetCellValue<string>("B")?.Trim();
+                string? name = dataRow.GetCellValue<string>("C")?.Trim();
+                string? seller = dataRow.GetCellValue<string>("D")?.Trim();
 
                 if (seller?.Equals("ИП Сидоров Иван Петрович", StringComparison.OrdinalIgnoreCase) == true)
                 {
                     seller = "Свой Дом";
                 }
 
-                string affiliate = row1.GetCellValue<string>("F")?.Trim() ?? "не указан";
+                string affiliate = dataRow.GetCellValue<string>("F")?.Trim() ?? "не указан";
                 if (knownAffiliates.Contains(affiliate) is false)
                 {
-                    unknownStores.Add(affiliate);
+                    unknownAffiliates.Add(affiliate);
                 }
 
-                string? url = row1.GetCellValue<string>(urlColumn)?.Trim();
-                string? sellerProductName = row1.GetCellValue<string>(storeColumn)?.Trim();
-                string? evrenorRetailPrice = row1.GetCellValue<string>(priceColumn)?.Trim();
-                string? retailPrice = row1.GetCellValue<string>(sellerPriceColumn)?.Trim();
-                string? retailPromoPrice = row1.GetCellValue<string>(promoPriceColumn)?.Trim();
-                string? deviationPrice = row1.GetCellValue<string>(devColumn)?.Trim();
+                string? url = dataRow.GetCellValue<string>(urlColumn)?.Trim();
+                string? sellerProductName = dataRow.GetCellValue<string>(storeColumn)?.Trim();
+                string? evrenorRetailPrice = dataRow.GetCellValue<string>(priceColumn)?.Trim();
+                string? retailPrice = dataRow.GetCellValue<string>(sellerPriceColumn)?.Trim();
+                string? retailPromoPrice = dataRow.GetCellValue<string>(promoPriceColumn)?.Trim();
+                string? deviationPrice = dataRow.GetCellValue<string>(devColumn)?.Trim();
 
                 bool isNoTime = false;
                 DateTime date;
                 try
                 {
-                    date = row1.GetCellValue<DateTime>(dateColumn);
+                    date = dataRow.GetCellValue<DateTime>(dateColumn);
                     if (shortFileName.Equals("07.01.2023.xlsx", StringComparison.OrdinalIgnoreCase))
                     {
                         date = new DateTime(2023, 1, 7);
@@ -215,7 +215,7 @@ class EvrenorMinRetailPriceControlReportReader : IEvrenorMinRetailPriceControlRe
                 }
                 catch
                 {
-                    string? rawDate = row1.GetCellValue<string>(dateColumn)?.Trim();
+                    string? rawDate = dataRow.GetCellValue<string>(dateColumn)?.Trim();
                     if (DateTime.TryParseExact(rawDate, "dd.MM.yyyy", cultureInfo, DateTimeStyles.None,
                             out date) is false)
                     {
@@ -224,7 +224,7 @@ class EvrenorMinRetailPriceControlReportReader : IEvrenorMinRetailPriceControlRe
                     }
                 }
 
-                string? rawTime = row1.GetCellValue<string>(dateColumn + 1)?.Trim();
+                string? rawTime = dataRow.GetCellValue<string>(dateColumn + 1)?.Trim();
                 if (rawTime != null)
                 {
                     //'07.03.2023 08:00
@@ -243,7 +243,7 @@ class EvrenorMinRetailPriceControlReportReader : IEvrenorMinRetailPriceControlRe
                     //hack: for strange Excel files
                     try
                     {
-                        DateTime timeValue = row1.GetCellValue<DateTime>(dateColumn + 1);
+                        DateTime timeValue = dataRow.GetCellValue<DateTime>(dateColumn + 1);
                         rawTime = timeValue.ToString("HH:mm");
                     }
                     catch
@@ -263,44 +263,44 @@ class EvrenorMinRetailPriceControlReportReader : IEvrenorMinRetailPriceControlRe
                     WriteToLog(2, $"Warning: строка: {j}: Не удалось разобрать время. Установлено фиктивное время: {dateTime}");
                 }
 
-                EvrenorMinRetailPriceControlRecord scrapUrl = new(shortFileName, marketPlace, name,
+                EvrenorMinRetailPriceControlRecord record = new(shortFileName, marketPlace, name,
                  sellerOfferId, seller, affiliate, url, sellerProductName, evrenorRetailPrice, retailPrice, retailPromoPrice, deviationPrice, dateTime,
                     isNoTime);
-                storeResultList.Add(scrapUrl);
+                sheetRecords.Add(record);
             }
 
-            if (unknownStores.Any())
+            if (unknownAffiliates.Any())
             {
-                string storeNames = string.Join(", ", unknownStores);
-                WriteToLog(1, $"Warning: страница {shortFileName}/{sheet.Name} содержит неизвестные филиалы: {storeNames}");
+                string affiliateNames = string.Join(", ", unknownAffiliates);
+                WriteToLog(1, $"Warning: страница {shortFileName}/{sheet.Name} содержит неизвестные филиалы: {affiliateNames}");
             }
 
-            if (storeResultList.Count > 1000)
+            if (sheetRecords.Count > 1000)
             {
-                DateTime[] times = storeResultList.Select(x => x.DateTime).Distinct().ToArray();
+                DateTime[] times = sheetRecords.Select(x => x.DateTime).Distinct().ToArray();
                 if (times.Count() == 1)
                 {
-                    WriteToLog(1, $"Warning: страница {shortFileName}/{sheet.Name} содержит {storeResultList.Count} нарушений за одно и то же время: {times[0]}. Все записи помечены как имеющие фиктивное время");
-                    storeResultList = storeResultList.Select(x => new EvrenorMinRetailPriceControlRecord(x.SourceFileName, x.MarketPlace, x.ProductName, x.OfferId, x.Seller, x.Affiliate, x.Url, x.SellerProductName, x.MinRetailPrice, x.SellerPrice, x.SellerPromoPrice, x.Deviation, x.DateTime, true)).ToList();
+                    WriteToLog(1, $"Warning: страница {shortFileName}/{sheet.Name} содержит {sheetRecords.Count} нарушений за одно и то же время: {times[0]}. Все записи помечены как имеющие фиктивное время");
+                    sheetRecords = sheetRecords.Select(x => new EvrenorMinRetailPriceControlRecord(x.SourceFileName, x.MarketPlace, x.ProductName, x.OfferId, x.Seller, x.Affiliate, x.Url, x.SellerProductName, x.MinRetailPrice, x.SellerPrice, x.SellerPromoPrice, x.Deviation, x.DateTime, true)).ToList();
                 }
             }
 
-            List<EvrenorMinRetailPriceControlRecord> incorrect20XXStoreResult = storeResultList.ExtractWhere(x => x.DateTime > DateTime.Now || x.DateTime.Year < 2023).ToList();
-            if (incorrect20XXStoreResult.Count > 0)
+            List<EvrenorMinRetailPriceControlRecord> incorrectDateRecords = sheetRecords.ExtractWhere(x => x.DateTime > DateTime.Now || x.DateTime.Year < 2023).ToList();
+            if (incorrectDateRecords.Count > 0)
             {
-                WriteToLog(1, $"Error: страница {shortFileName}/{sheet.Name} содержит {incorrect20XXStoreResult.Count} записей с неверной датой в пределах {incorrect20XXStoreResult.Min(x => x.DateTime)} - {incorrect20XXStoreResult.Max(x => x.DateTime)}. Эти записи отклонены");
+                WriteToLog(1, $"Error: страница {shortFileName}/{sheet.Name} содержит {incorrectDateRecords.Count} записей с неверной датой в пределах {incorrectDateRecords.Min(x => x.DateTime)} - {incorrectDateRecords.Max(x => x.DateTime)}. Эти записи отклонены");
             }
 
-            if (storeResultList.Count > 0)
+            if (sheetRecords.Count > 0)
             {
-                WriteToLog(1, $"Info: со страницы {shortFileName}/{sheet.Name} импортировано {storeResultList.Count} в пределах {storeResultList.Min(x => x.DateTime)} - {storeResultList.Max(x => x.DateTime)}"); 
+                WriteToLog(1, $"Info: со страницы {shortFileName}/{sheet.Name} импортировано {sheetRecords.Count} в пределах {sheetRecords.Min(x => x.DateTime)} - {sheetRecords.Max(x => x.DateTime)}"); 
             }
 
-            foreach (EvrenorMinRetailPriceControlRecord storeResultItem in storeResultList)
+            foreach (EvrenorMinRetailPriceControlRecord sheetRecord in sheetRecords)
             {
-                if (filterFunc == null || filterFunc(storeResultItem))
+                if (filterFunc == null || filterFunc(sheetRecord))
                 {
-                    result.Add(storeResultItem);
+                    result.Add(sheetRecord);
                 }
             }
 
