@@ -122,19 +122,19 @@ internal class EvrenorWebParserFactory : IEvrenorWebParserFactory, IDisposable
             {
                 throw new InvalidOperationException("Количество строк не совпадает");
             }
-            List<KeyValuePair<string, int>> actualData = quantities.ToList();
+            List<KeyValuePair<string, int>> remainingQuantities = quantities.ToList();
 
             foreach (var row in rows)
             {
                 string value = row.FindElement(By.XPath(".//input[@name='quantity']")).GetAttribute("value");
                 string offer = row.FindElement(By.XPath(".//div[contains(text(),'Арт. ')]")).Text
                     .Replace("Арт. ", "").Trim();
-                var index = actualData.FirstIndex(s => s.Key == offer && s.Value.ToString() == value);
+                var index = remainingQuantities.FirstIndex(s => s.Key == offer && s.Value.ToString() == value);
                 if (index == -1)
                 {
                     throw new InvalidOperationException($"строка '{offer}: {value} шт.' не найдена в исходных данных");
                 }
-                actualData.RemoveAt(index);
+                remainingQuantities.RemoveAt(index);
             }
         }
 
