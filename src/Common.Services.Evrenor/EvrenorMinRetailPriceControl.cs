@@ -120,7 +120,7 @@ namespace Common.Services.Evrenor
         {
             if (Directory.Exists(DatabaseFolder))
                 return Directory
-                    .EnumerateFiles(DatabaseFolder, "*.csv")
+                    .EnumerateFiles(DatabaseFolder, "*" + FileExt)
                     .Select(FileDescriptor.TryCreate)
                     .Where(x => x != null)
                     .ToArrayNotNull();

@@ -29,8 +29,7 @@ public class EvrenorConnector : IEvrenorConnector
 
     public IReadOnlyList<SupplierStockItem> GetStocks(string evrenorStore)
     {
-        HttpClientHandler clientHandler = new();
-        using HttpClient client = new(clientHandler);
+        using HttpClient client = new();
         string reply = client.GetStringAsync($"{evrenorStore}/ajax/ost2.php").Result; //не работает без продвинутой настройки
         JsonNode jsonNode = JsonNode.Parse(reply).GetValueOrThrow();
 
